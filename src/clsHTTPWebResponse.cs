@@ -43,7 +43,7 @@ namespace HTTPWebResponse
             {
                 HttpWebRequest objWebRequest = null;
 
-                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(customXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
                 // This setting applies to the whole process, so it changes every later request,
                 // not only this one.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
@@ -82,7 +82,7 @@ namespace HTTPWebResponse
                     objWebRequest.ContentLength = bytePost.Length;
                     objWebRequest.AllowAutoRedirect = true; // This is for Search Request
 
-                    Stream newStream = objWebRequest.GetRequestStream();
+                    using Stream newStream = objWebRequest.GetRequestStream();
                     newStream.Write(bytePost, 0, bytePost.Length);
                     newStream.Close();
                 }
@@ -97,7 +97,7 @@ namespace HTTPWebResponse
                     objWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                 }
 
-                HttpWebResponse objWebResponse = (HttpWebResponse)objWebRequest.GetResponse();
+                using HttpWebResponse objWebResponse = (HttpWebResponse)objWebRequest.GetResponse();
                 // At most 4096 bytes are read, so a 10,000-byte reply comes back as 4096
                 // characters. ASCII decoding turns every byte above 127 into '?'.
                 byte[] bytBKR = new BinaryReader(objWebResponse.GetResponseStream()).ReadBytes(4096);
@@ -138,7 +138,7 @@ namespace HTTPWebResponse
             try
             {
                 HttpWebRequest objWebRequest = null;
-                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(customXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
                 // This setting applies to the whole process. A POST sends an Expect header and
                 // waits for a 100 reply before sending its body.
                 ServicePointManager.Expect100Continue = true;
@@ -172,7 +172,7 @@ namespace HTTPWebResponse
                     objWebRequest.ContentLength = bytePost.Length;
                     objWebRequest.AllowAutoRedirect = true; // This is for Search Request
 
-                    Stream newStream = objWebRequest.GetRequestStream();
+                    using Stream newStream = objWebRequest.GetRequestStream();
                     newStream.Write(bytePost, 0, bytePost.Length);
                     newStream.Close();
                 }
@@ -188,7 +188,7 @@ namespace HTTPWebResponse
                 }
 
                
-                HttpWebResponse objWebResponse = (HttpWebResponse)objWebRequest.GetResponse();
+                using HttpWebResponse objWebResponse = (HttpWebResponse)objWebRequest.GetResponse();
 
                 // A non-200 status that does not throw, such as 204, leaves the text unset. The
                 // method then returns null, not empty text.

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -49,6 +51,12 @@ namespace HTTPWebResponse.Tests
             return nPort;
         }
 
+        private int OpenConnections()
+        {
+            int nPort = new Uri(strBase).Port;
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(objConnection => objConnection.RemoteEndPoint.Port == nPort && objConnection.State == TcpState.Established);
+        }
+
         private async Task Serve()
         {
             while (objListener.IsListening)
@@ -93,6 +101,7 @@ namespace HTTPWebResponse.Tests
             Assert.Equal(6003, Encoding.UTF8.GetByteCount(strBigReply));
             Assert.Equal(new string('?', 4096), objHTTPWeb.GetHTTPResponse(strBase + "big", "GET"));
             Assert.Equal("GET", strMethod);
+            Assert.Equal(0, OpenConnections());
         }
 
         [Fact]
@@ -105,6 +114,7 @@ namespace HTTPWebResponse.Tests
 
             objHTTPWeb.GetHTTPResponse(strBase + "form?a=1&b=é", "PUT");
             Assert.Equal("GET", strMethod);
+            Assert.Single(ServicePointManager.ServerCertificateValidationCallback.GetInvocationList());
         }
 
         [Fact]
@@ -118,9 +128,11 @@ namespace HTTPWebResponse.Tests
         [Fact]
         public void GetHTTPResponseStringPostsTheForm()
         {
+            objHTTPWeb.GetHTTPResponseString(strBase + "form", "GET");
             Assert.Equal("got é", objHTTPWeb.GetHTTPResponseString(strBase + "form?a=1&b=é", "POST"));
             Assert.Equal("POST", strMethod);
             Assert.Equal("a=1&b=é", strBody);
+            Assert.Single(ServicePointManager.ServerCertificateValidationCallback.GetInvocationList());
         }
 
         [Fact]
