@@ -43,7 +43,7 @@ namespace HTTPWebResponse
             {
                 HttpWebRequest objWebRequest = null;
 
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customCertificateValidation);
                 // This setting applies to the whole process, so it changes every later request,
                 // not only this one.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
@@ -138,7 +138,7 @@ namespace HTTPWebResponse
             try
             {
                 HttpWebRequest objWebRequest = null;
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customCertificateValidation);
                 // This setting applies to the whole process. A POST sends an Expect header and
                 // waits for a 100 reply before sending its body.
                 ServicePointManager.Expect100Continue = true;
@@ -244,7 +244,7 @@ namespace HTTPWebResponse
         /// <summary>
         /// A server certificate is accepted only when the TLS check reports no policy errors.
         /// </summary>
-        private bool customXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private bool customCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             return error == SslPolicyErrors.None;
         }
