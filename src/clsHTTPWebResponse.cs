@@ -100,15 +100,15 @@ namespace HTTPWebResponse
                 using HttpWebResponse objWebResponse = (HttpWebResponse)objWebRequest.GetResponse();
                 // At most 4096 bytes are read, so a 10,000-byte reply comes back as 4096
                 // characters. ASCII decoding turns every byte above 127 into '?'.
-                byte[] bytBKR = new BinaryReader(objWebResponse.GetResponseStream()).ReadBytes(4096);
+                byte[] bytResponse = new BinaryReader(objWebResponse.GetResponseStream()).ReadBytes(4096);
                 objHTTPResponse.nReturnValue = true;
                 // An empty reply clears the flag, but only the text is returned, so callers see
                 // empty text.
-                if (bytBKR.Length == 0)
+                if (bytResponse.Length == 0)
                 {
                     objHTTPResponse.nReturnValue = false;
                 }
-                objHTTPResponse.strHTTPResponse = Encoding.ASCII.GetString(bytBKR);
+                objHTTPResponse.strHTTPResponse = Encoding.ASCII.GetString(bytResponse);
             }
             catch (Exception wex)
             {
