@@ -225,7 +225,6 @@ namespace HTTPWebResponse
             catch (Exception wex)
             {
                 objHTTPResponse.nReturnValue = false;
-                string strWebResponse = "Error occurred while parsing the response" + wex.ToString();
                 if (wex.ToString().Length < 4000)
                 {
                     // On failure this method returns empty text. The error description is not
